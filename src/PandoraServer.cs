@@ -172,7 +172,7 @@ namespace TalvoTec
                     Pandora__PanMessage pan = (Pandora__PanMessage)Marshal.PtrToStructure(panMessage, typeof(Pandora__PanMessage));
                     PanMessage panMessage2 = new PanMessage();
                     panMessage2.Method = Marshal.PtrToStringAnsi(pan.method);
-                    if (pan.n_args.ToUInt64() > 0)
+                    if (pan.n_args > 0)
                     {
                         panMessage2.Args = new List<string>();
                         IntPtr[] argIntptr = new IntPtr[(int)(ulong)pan.n_args];
@@ -187,7 +187,7 @@ namespace TalvoTec
                         }
                     }
 
-                    if (pan.n_persons.ToUInt64() > 0)
+                    if (pan.n_persons > 0)
                     {
                         panMessage2.Persons = new List<Person>();
                         IntPtr[] personsIntPtr = new IntPtr[(int)(ulong)pan.n_persons];
@@ -294,44 +294,4 @@ namespace TalvoTec
         public List<Person> Persons;
     }
 
-
-    public struct ProtobufCBinaryData
-    {
-        /**
-         * The number of bytes in the `data` member.
-         */
-        public UInt32 len;
-        /**
-         * Data bytes.
-         */
-        public IntPtr data;
-    };
-
-
-    public struct Pandora__Person
-    {
-        /**
-         * Audio
-         */
-        public ProtobufCBinaryData audio;
-        /**
-         * Id
-         */
-        public IntPtr id;
-    };
-
-
-    public struct Pandora__PanMessage
-    {
-        /**
-         * Args
-         */
-        public IntPtr args;
-        public UIntPtr n_args;
-        public IntPtr method;
-        public IntPtr persons;
-        public UIntPtr n_persons;
-    };
-
-    public delegate void ConnectErrorHandler(String error);
 }

@@ -228,9 +228,7 @@ namespace TalvoTec
                     m_Message.args = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)) * message.Args.Count);
                     for (int i = 0; i < message.Args.Count; i++)
                     {
-                        // The pointer is cast to int for the address arithmetic, so this assumes a
-                        // 32-bit process.
-                        Marshal.StructureToPtr(nativeArrayPtr[i], (IntPtr)(((int)(IntPtr)m_Message.args) + (i * Marshal.SizeOf(typeof(IntPtr)))), true);
+                        Marshal.StructureToPtr(nativeArrayPtr[i], (IntPtr)(((long)(IntPtr)m_Message.args) + (i * Marshal.SizeOf(typeof(IntPtr)))), true);
                     }
                 }
                 if (message.Persons != null)
@@ -251,7 +249,7 @@ namespace TalvoTec
                     m_Message.persons = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)) * message.Persons.Count);
                     for (int i = 0; i < message.Persons.Count; i++)
                     {
-                        Marshal.StructureToPtr(nativePersonPtr[i], (IntPtr)(((int)(IntPtr)m_Message.persons) + (i * Marshal.SizeOf(typeof(IntPtr)))), true);
+                        Marshal.StructureToPtr(nativePersonPtr[i], (IntPtr)(((long)(IntPtr)m_Message.persons) + (i * Marshal.SizeOf(typeof(IntPtr)))), true);
                     }
 
                 }
@@ -398,6 +396,7 @@ namespace TalvoTec
             info.WorkingDirectory = m_Path;
             // Resolved against the working directory set from the Init path.
             info.FileName = "PandoraAP.exe";
+            info.UseShellExecute = true;
             try
             {
                 Process.Start(info);
