@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using AsrServer;
 using TalvoTec;
 using Xunit;
@@ -17,6 +18,14 @@ namespace YJASR.Tests
     public class YJASRTests
     {
         static readonly string Url = RecognitionServer.Start(FreePort());
+
+        static YJASRTests()
+        {
+            // The test host keeps pool threads blocked (its message loop, these tests' waits). PandoraServer takes
+            // each receive as one message, so a socket callback left waiting for a new pool thread merges the
+            // device's frames and audio is lost.
+            ThreadPool.SetMinThreads(16, 16);
+        }
 
         [Fact]
         public void RecognizesEachChannelAndStartsAgainAfterStop()
