@@ -293,5 +293,4 @@ namespace TalvoTec
         /// </summary>
         public List<Person> Persons;
     }
-
 }
