@@ -7,7 +7,7 @@
 #include "PanMsgParse.h"
 
 /* Each writer counts only when out is NULL, so one pass gives the size and the next the bytes. */
-static size_t put_varint(uint8_t *out, uint64_t value)
+size_t put_varint(uint8_t *out, uint64_t value)
 {
     size_t n = 0;
     do {
@@ -60,7 +60,7 @@ static size_t put_message(uint8_t *out, const Pandora__PanMessage *message)
     return n;
 }
 
-static int get_varint(const uint8_t **p, const uint8_t *end, uint64_t *value)
+int get_varint(const uint8_t **p, const uint8_t *end, uint64_t *value)
 {
     int shift;
     *value = 0;

@@ -83,13 +83,9 @@ static void load_speakers(void)
 /* Each message goes out as its varint length and body in one send. */
 static void send_message(Pandora__PanMessage *message)
 {
-    uint32_t size = pandora__pan_message__get_packed_size(message), len = size, n = 0;
-    uint8_t *buf = malloc(size + 5);
-    while (len >= 0x80) {
-        buf[n++] = (uint8_t)(len | 0x80);
-        len >>= 7;
-    }
-    buf[n++] = (uint8_t)len;
+    uint32_t size = pandora__pan_message__get_packed_size(message);
+    uint8_t *buf = malloc(size + 10);
+    size_t n = put_varint(buf, size);
     pandora__pan_message__pack(message, buf + n);
     if (send(sock, buf, n + size, MSG_NOSIGNAL) != (ssize_t)(n + size))
         exit(1);
@@ -201,22 +197,17 @@ int main(void)
             in_len += got;
             /* Several messages may arrive in one read: take each whole one by its varint length. */
             for (;;) {
-                uint64_t len = 0;
-                size_t n = 0;
-                while (n < in_len && n < 5 && (in[n] & 0x80))
-                    len |= (uint64_t)(in[n] & 0x7f) << (7 * n), n++;
-                if (n >= in_len || n == 5)
+                const uint8_t *body = in;
+                uint64_t len;
+                if (!get_varint(&body, in + in_len, &len) || (uint64_t)(in + in_len - body) < len)
                     break;
-                len |= (uint64_t)in[n] << (7 * n);
-                n++;
-                if (in_len - n < len)
-                    break;
-                Pandora__PanMessage *message = pandora__pan_message__unpack(NULL, (uint32_t)len, in + n);
+                Pandora__PanMessage *message = pandora__pan_message__unpack(NULL, (uint32_t)len, body);
                 if (message)
                     handle(message);
                 pandora__pan_message__free_unpacked(message, NULL);
-                memmove(in, in + n + len, in_len - n - len);
-                in_len -= n + len;
+                size_t used = (size_t)(body - in) + len;
+                memmove(in, in + used, in_len - used);
+                in_len -= used;
             }
             continue;
         }

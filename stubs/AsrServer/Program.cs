@@ -84,11 +84,11 @@ namespace AsrServer
             try
             {
                 byte[] head = new byte[4];
-                while (ReadFull(head))
+                while (true)
                 {
+                    stream.ReadExactly(head);
                     byte[] packet = new byte[BinaryPrimitives.ReadInt32BigEndian(head)];
-                    if (!ReadFull(packet))
-                        break;
+                    stream.ReadExactly(packet);
                     int flag = packet[1] << 8 | packet[2];
                     if (packet[0] == 0x0B)
                         Command(JObject.Parse(Encoding.UTF8.GetString(packet, 3, packet.Length - 3)));
@@ -96,26 +96,13 @@ namespace AsrServer
                         recognizers[flag].Feed(packet, 3, packet.Length - 3);
                 }
             }
-            catch (IOException) { }
+            catch (IOException) { } // EndOfStreamException too: the client has gone
             finally
             {
                 foreach (Recognizer recognizer in recognizers)
                     recognizer.End();
                 client.Close();
             }
-        }
-
-        bool ReadFull(byte[] buffer)
-        {
-            int read = 0;
-            while (read < buffer.Length)
-            {
-                int n = stream.Read(buffer, read, buffer.Length - read);
-                if (n == 0)
-                    return false;
-                read += n;
-            }
-            return true;
         }
 
         void Command(JObject command)
