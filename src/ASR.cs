@@ -20,6 +20,10 @@ namespace TalvoTec
         private Thread thread = null;
         private byte[] receiveBuffer = new byte[2048];
         /// <summary>
+        /// The start of a packet that has not fully arrived yet; it is joined to the next receive.
+        /// </summary>
+        private byte[] m_Rest = new byte[0];
+        /// <summary>
         /// 语音识别结果集合
         /// </summary>
         public event Result RecognitionReceived;
@@ -47,7 +51,8 @@ namespace TalvoTec
                 string ip = GetServiceExit(webUrl, out error);
                 if (string.IsNullOrEmpty(ip))
                 {
-                    error = "返回空地址";
+                    if (string.IsNullOrEmpty(error))
+                        error = "返回空地址";
                     return false;
                 }
                 thread = new Thread(new ThreadStart(ProcessMsg));
@@ -63,7 +68,7 @@ namespace TalvoTec
             }
             catch (Exception ex)
             {
-
+                threadRunning = false;
                 error = ex.Message;
                 return false;
             }
@@ -72,9 +77,9 @@ namespace TalvoTec
 
         public void DisConnect()
         {
+            threadRunning = false;
             if (socket != null && socket.Connected)
             {
-                threadRunning = false;
                 socket.Disconnect(false);
             }
             socket = null;
@@ -170,6 +175,7 @@ namespace TalvoTec
                 int length = client.EndReceive(ar);
                 if (length < 1)
                 {
+                    client.Close();
                     socket = null;
                     OnRecognitionReceived(new RecognitionResult(), "服务端已断开连接");
                 }
@@ -215,14 +221,23 @@ namespace TalvoTec
 
                 try
                 {
+                    if (m_Rest.Length > 0)
+                    {
+                        byte[] joined = new byte[m_Rest.Length + temp.Length];
+                        Array.Copy(m_Rest, 0, joined, 0, m_Rest.Length);
+                        Array.Copy(temp, 0, joined, m_Rest.Length, temp.Length);
+                        temp = joined;
+                    }
+                    m_Rest = new byte[0];
                     List<byte[]> dataSource = new List<byte[]>();
                     byte[] packInt = new byte[4];
-                    Array.Copy(temp, 0, packInt, 0, packInt.Length);
+                    Array.Copy(temp, 0, packInt, 0, Math.Min(temp.Length, packInt.Length));
                     Array.Reverse(packInt);
                     int packageLen = BitConverter.ToInt32(packInt, 0) + 4;
                     if (temp.Length != packageLen)
                     {
-                        for (int j = 0; j <= temp.Length - 4;)
+                        int j = 0;
+                        for (; j <= temp.Length - 4;)
                         {
                             byte[] head = new byte[4];
                             Array.Copy(temp, j, head, 0, head.Length);
@@ -230,6 +245,9 @@ namespace TalvoTec
                             int len = BitConverter.ToInt32(head, 0);
                             if (len < 1 || len > temp.Length - j - head.Length)
                             {
+                                // A broken length drops the rest; a packet cut short waits for its remainder.
+                                if (len < 1)
+                                    j = temp.Length;
                                 break;
                             }
                             byte[] item = new byte[len + head.Length];
@@ -237,6 +255,8 @@ namespace TalvoTec
                             dataSource.Add(item);
                             j = j + len + head.Length;
                         }
+                        m_Rest = new byte[temp.Length - j];
+                        Array.Copy(temp, j, m_Rest, 0, m_Rest.Length);
                     }
                     else
                     {
@@ -275,7 +295,7 @@ namespace TalvoTec
                             }
                             else
                             {
-                                OnRecognitionReceived(null, startACK.command);
+                                OnRecognitionReceived(null, startACK.msg);
                             }
                         }
 
@@ -322,6 +342,8 @@ namespace TalvoTec
                 HttpWebResponse httpWebResponse = (HttpWebResponse)request.GetResponse();
                 StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);
                 returnMsg = streamReader.ReadToEnd();
+                streamReader.Close();
+                httpWebResponse.Close();
                 returnMsg = JsonConvert.DeserializeObject<ASRURLACKCommand>(returnMsg).collector;
                 error = string.Empty;
             }

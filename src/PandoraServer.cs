@@ -68,6 +68,8 @@ namespace TalvoTec
             {
                 try
                 {
+                    if (Client != null)
+                        Client.Close();
                     Client = null;
                     server.Close();
                     server = null;
@@ -90,6 +92,7 @@ namespace TalvoTec
                 {
                     Client.BeginReceive(receiveBuf, 0, receiveBuf.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), Client);
                 }
+                listen.BeginAccept(new AsyncCallback(AcceptCallback), listen);
             }
             catch { }
         }
@@ -103,6 +106,7 @@ namespace TalvoTec
                 int content = handle.EndReceive(ar);
                 if (content < 1)
                 {
+                    handle.Close();
                     handle = null;
                     OnErrorReceived("设备通信已断开连接");
                 }
@@ -216,6 +220,7 @@ namespace TalvoTec
                             Person temp = new Person();
                             temp.Id = i.ToString();
                             temp.AudioData = new byte[8000];
+                            panMessage2.Persons.Add(temp);
                         }
                     }
                     

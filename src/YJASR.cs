@@ -197,7 +197,7 @@ namespace TalvoTec
 
         /// <summary>
         /// Frames a message for the helper as a varint length prefix plus a protobuf-c packed body.
-        /// All unmanaged memory is freed in finally, and any failure drops the message silently.
+        /// All unmanaged memory is freed in finally, and any failure is reported through DeviceErrorInfo.
         /// </summary>
         private void PandoraBaseCommand(PanMessage message)
         {
@@ -274,8 +274,9 @@ namespace TalvoTec
                 if (server.Client != null)
                     server.Client.Send(data);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                OnDeviceErrorInfo(ex.Message);
                 return;
             }
             finally

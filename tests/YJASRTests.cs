@@ -3,8 +3,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using AsrServer;
 using TalvoTec;
@@ -57,6 +59,70 @@ namespace YJASR.Tests
                 {
                     asr.Stop();
                 }
+            }
+        }
+
+        [Fact]
+        public void ServesTheDeviceAgainWhenItReconnects()
+        {
+            string room = Room((90, "hello world"));
+            var results = new BlockingCollection<(RecognitionResult result, string error)>();
+            TalvoTec.YJASR asr = new TalvoTec.YJASR();
+            asr.DataReceived += (result, error) => results.Add((result, error));
+            asr.Init(Url, room);
+            try
+            {
+                asr.Start(1, out _);
+                Assert.Equal("hello world", Take(results).result.result.text);
+                foreach (Process device in Process.GetProcessesByName("PandoraAP.exe"))
+                    device.Kill();
+                Process.Start(new ProcessStartInfo(Path.Combine(room, "PandoraAP.exe")) { WorkingDirectory = room });
+                Assert.Equal("hello world", Take(results).result.result.text);
+            }
+            finally
+            {
+                asr.Stop();
+            }
+        }
+
+        /// <summary>The service's packet is bigger than the library's 2048-byte receive buffer, so it arrives in pieces.</summary>
+        [Fact]
+        public void KeepsAResultLongerThanOneReceive()
+        {
+            TcpListener collector = new TcpListener(IPAddress.Loopback, 0);
+            collector.Start();
+            string url = "http://127.0.0.1:" + FreePort() + "/";
+            HttpListener discovery = new HttpListener();
+            discovery.Prefixes.Add(url);
+            discovery.Start();
+            discovery.GetContextAsync().ContinueWith(context =>
+            {
+                context.Result.Response.OutputStream.Write(Encoding.UTF8.GetBytes("{\"collector\":\"" + collector.LocalEndpoint + "\"}"));
+                context.Result.Response.Close();
+            });
+            string text = string.Join(" ", Enumerable.Repeat("hello world", 300));
+            var results = new BlockingCollection<(RecognitionResult result, string error)>();
+            TalvoTec.YJASR asr = new TalvoTec.YJASR();
+            asr.DataReceived += (result, error) => results.Add((result, error));
+            asr.Init(url, Room());
+            try
+            {
+                asr.Start(1, out string error);
+                Assert.Equal("", error);
+                byte[] json = Encoding.UTF8.GetBytes("{\"cno\":0,\"finish\":1,\"result\":{\"text\":\"" + Convert.ToBase64String(Encoding.UTF8.GetBytes(text)) + "\"}}");
+                byte[] packet = new byte[5 + json.Length];
+                System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(packet, 1 + json.Length);
+                packet[4] = 0x01;
+                json.CopyTo(packet, 5);
+                using TcpClient service = collector.AcceptTcpClient();
+                service.GetStream().Write(packet);
+                Assert.Equal(text, Take(results).result.result.text);
+            }
+            finally
+            {
+                asr.Stop();
+                discovery.Stop();
+                collector.Stop();
             }
         }
 
@@ -129,7 +195,7 @@ namespace YJASR.Tests
                 asr.Start(5, out string error);
                 var (result, resultError) = Take(results);
                 Assert.Null(result);
-                Assert.Equal("START_ACK", resultError);
+                Assert.Equal("chcnt must be 1 to 4", resultError);
             }
             finally
             {
