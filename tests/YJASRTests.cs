@@ -109,13 +109,8 @@ namespace YJASR.Tests
             {
                 asr.Start(1, out string error);
                 Assert.Equal("", error);
-                byte[] json = Encoding.UTF8.GetBytes("{\"cno\":0,\"finish\":1,\"result\":{\"text\":\"" + Convert.ToBase64String(Encoding.UTF8.GetBytes(text)) + "\"}}");
-                byte[] packet = new byte[5 + json.Length];
-                System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(packet, 1 + json.Length);
-                packet[4] = 0x01;
-                json.CopyTo(packet, 5);
                 using TcpClient service = collector.AcceptTcpClient();
-                service.GetStream().Write(packet);
+                new Session(service).Send(0x01, new { cno = 0, finish = 1, result = new { text = Convert.ToBase64String(Encoding.UTF8.GetBytes(text)) } });
                 Assert.Equal(text, Take(results).result.result.text);
             }
             finally

@@ -66,7 +66,7 @@ namespace AsrServer
     }
 
     /// <summary>One client: packets of a 4-byte big-endian length, a type byte, a 2-byte flag and the payload.</summary>
-    class Session
+    public class Session
     {
         readonly TcpClient client;
         readonly NetworkStream stream;
