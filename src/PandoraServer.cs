@@ -179,8 +179,8 @@ namespace TalvoTec
                     if (pan.n_args > 0)
                     {
                         panMessage2.Args = new List<string>();
-                        IntPtr[] argIntptr = new IntPtr[(int)(ulong)pan.n_args];
-                        for (int i = 0; i < (int)(ulong)pan.n_args; i++)
+                        IntPtr[] argIntptr = new IntPtr[(int)pan.n_args];
+                        for (int i = 0; i < (int)pan.n_args; i++)
                         {
                             argIntptr[i] = (IntPtr)Marshal.PtrToStructure(pan.args + i * Marshal.SizeOf(typeof(IntPtr)), typeof(IntPtr));
                         }
@@ -194,8 +194,8 @@ namespace TalvoTec
                     if (pan.n_persons > 0)
                     {
                         panMessage2.Persons = new List<Person>();
-                        IntPtr[] personsIntPtr = new IntPtr[(int)(ulong)pan.n_persons];
-                        for (int i = 0; i < (int)(ulong)pan.n_persons; i++)
+                        IntPtr[] personsIntPtr = new IntPtr[(int)pan.n_persons];
+                        for (int i = 0; i < (int)pan.n_persons; i++)
                         {
                             personsIntPtr[i] = (IntPtr)Marshal.PtrToStructure(pan.persons + i * Marshal.SizeOf(typeof(IntPtr)), typeof(IntPtr));
                         }

@@ -228,7 +228,7 @@ namespace TalvoTec
                     m_Message.args = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)) * message.Args.Count);
                     for (int i = 0; i < message.Args.Count; i++)
                     {
-                        Marshal.StructureToPtr(nativeArrayPtr[i], (IntPtr)(((long)(IntPtr)m_Message.args) + (i * Marshal.SizeOf(typeof(IntPtr)))), true);
+                        Marshal.StructureToPtr(nativeArrayPtr[i], m_Message.args + i * Marshal.SizeOf(typeof(IntPtr)), true);
                     }
                 }
                 if (message.Persons != null)
@@ -249,7 +249,7 @@ namespace TalvoTec
                     m_Message.persons = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)) * message.Persons.Count);
                     for (int i = 0; i < message.Persons.Count; i++)
                     {
-                        Marshal.StructureToPtr(nativePersonPtr[i], (IntPtr)(((long)(IntPtr)m_Message.persons) + (i * Marshal.SizeOf(typeof(IntPtr)))), true);
+                        Marshal.StructureToPtr(nativePersonPtr[i], m_Message.persons + i * Marshal.SizeOf(typeof(IntPtr)), true);
                     }
 
                 }
