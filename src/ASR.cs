@@ -108,11 +108,9 @@ namespace TalvoTec
             int contentLen = b.Length;
             int packageLen = 3 + contentLen;
 
-            byte[] packInt = new byte[4];
-            packInt = BitConverter.GetBytes(packageLen);
+            byte[] packInt = BitConverter.GetBytes(packageLen);
             Array.Reverse(packInt);
-            byte[] flagBytes = new byte[2];
-            flagBytes = BitConverter.GetBytes(flag);
+            byte[] flagBytes = BitConverter.GetBytes(flag);
             Array.Reverse(flagBytes);
 
             byte[] result = new byte[7 + b.Length];
@@ -129,11 +127,9 @@ namespace TalvoTec
             int contentLen = bytes.Length;
             int packageLen = 3 + contentLen;
 
-            byte[] packInt = new byte[4];
-            packInt = BitConverter.GetBytes(packageLen);
+            byte[] packInt = BitConverter.GetBytes(packageLen);
             Array.Reverse(packInt);
-            byte[] flagBytes = new byte[2];
-            flagBytes = BitConverter.GetBytes(flag);
+            byte[] flagBytes = BitConverter.GetBytes(flag);
             Array.Reverse(flagBytes);
 
             byte[] result = new byte[7 + bytes.Length];
