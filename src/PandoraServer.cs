@@ -174,11 +174,11 @@ namespace TalvoTec
                     if (panMessage == IntPtr.Zero) { System.Threading.Thread.Sleep(10); continue; }
 
                     Pandora__PanMessage pan = (Pandora__PanMessage)Marshal.PtrToStructure(panMessage, typeof(Pandora__PanMessage));
-                    PanMessage panMessage2 = new PanMessage();
-                    panMessage2.Method = Marshal.PtrToStringAnsi(pan.method);
+                    PanMessage received = new PanMessage();
+                    received.Method = Marshal.PtrToStringAnsi(pan.method);
                     if (pan.n_args > 0)
                     {
-                        panMessage2.Args = new List<string>();
+                        received.Args = new List<string>();
                         IntPtr[] argIntptr = new IntPtr[(int)pan.n_args];
                         for (int i = 0; i < (int)pan.n_args; i++)
                         {
@@ -187,13 +187,13 @@ namespace TalvoTec
                         foreach (IntPtr temp in argIntptr)
                         {
                             string str = Marshal.PtrToStringAnsi(temp);
-                            panMessage2.Args.Add(str);
+                            received.Args.Add(str);
                         }
                     }
 
                     if (pan.n_persons > 0)
                     {
-                        panMessage2.Persons = new List<Person>();
+                        received.Persons = new List<Person>();
                         IntPtr[] personsIntPtr = new IntPtr[(int)pan.n_persons];
                         for (int i = 0; i < (int)pan.n_persons; i++)
                         {
@@ -209,23 +209,23 @@ namespace TalvoTec
                                 per.AudioData = new byte[person.audio.len];
                                 Marshal.Copy(person.audio.data, per.AudioData, 0, (int)person.audio.len);
                             }
-                            panMessage2.Persons.Add(per);
+                            received.Persons.Add(per);
                         }
                     }
                     else
                     {
-                        panMessage2.Persons = new List<Person>();
+                        received.Persons = new List<Person>();
                         for (int i = 0; i < 4; i++)
                         {
                             Person temp = new Person();
                             temp.Id = i.ToString();
                             temp.AudioData = new byte[8000];
-                            panMessage2.Persons.Add(temp);
+                            received.Persons.Add(temp);
                         }
                     }
                     
 
-                    OnDataReceived(panMessage2);
+                    OnDataReceived(received);
                 }
                 catch(Exception ex)
                 {

@@ -203,38 +203,38 @@ namespace TalvoTec
         {
             if (server == null)
                 return;
-            Pandora__PanMessage m_Message = new Pandora__PanMessage();
+            Pandora__PanMessage nativeMessage = new Pandora__PanMessage();
             IntPtr[] nativeArrayPtr = null;
             IntPtr[] nativePersonPtr = null;
             IntPtr[] nativePersonIdPtr = null;
 
             try
             {
-                Proto3.pandora__pan_message__init(ref m_Message);
+                Proto3.pandora__pan_message__init(ref nativeMessage);
 
                 //设置Method
-                m_Message.method = Marshal.StringToHGlobalAnsi(message.Method);
+                nativeMessage.method = Marshal.StringToHGlobalAnsi(message.Method);
 
                 if (message.Args != null)
                 {
                     //设置Args
-                    m_Message.n_args = (uint)message.Args.Count;
+                    nativeMessage.n_args = (uint)message.Args.Count;
                     nativeArrayPtr = new IntPtr[message.Args.Count];
                     for (int i = 0; i < message.Args.Count; i++)
                     {
                         nativeArrayPtr[i] = Marshal.StringToHGlobalAnsi(message.Args[i]);
                     }
                     //ptr为C++中指针列表的起始地址
-                    m_Message.args = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)) * message.Args.Count);
+                    nativeMessage.args = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)) * message.Args.Count);
                     for (int i = 0; i < message.Args.Count; i++)
                     {
-                        Marshal.StructureToPtr(nativeArrayPtr[i], m_Message.args + i * Marshal.SizeOf(typeof(IntPtr)), true);
+                        Marshal.StructureToPtr(nativeArrayPtr[i], nativeMessage.args + i * Marshal.SizeOf(typeof(IntPtr)), true);
                     }
                 }
                 if (message.Persons != null)
                 {
                     //设置persons
-                    m_Message.n_persons = (uint)message.Persons.Count;
+                    nativeMessage.n_persons = (uint)message.Persons.Count;
                     nativePersonPtr = new IntPtr[message.Persons.Count];
                     nativePersonIdPtr = new IntPtr[message.Persons.Count];
                     for (int i = 0; i < message.Persons.Count; i++)
@@ -246,18 +246,18 @@ namespace TalvoTec
                         Marshal.Copy(message.Persons[i].AudioData, 0, nativePersonPtr[i], message.Persons[i].AudioData.Length);
                     }
                     //ptr为C++中指针列表的起始地址
-                    m_Message.persons = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)) * message.Persons.Count);
+                    nativeMessage.persons = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)) * message.Persons.Count);
                     for (int i = 0; i < message.Persons.Count; i++)
                     {
-                        Marshal.StructureToPtr(nativePersonPtr[i], m_Message.persons + i * Marshal.SizeOf(typeof(IntPtr)), true);
+                        Marshal.StructureToPtr(nativePersonPtr[i], nativeMessage.persons + i * Marshal.SizeOf(typeof(IntPtr)), true);
                     }
 
                 }
                 // Packing runs in two passes: the size is taken first so the buffer can be
                 // allocated exactly.
-                UInt32 messageSize = Proto3.pandora__pan_message__get_packed_size(ref m_Message);
+                UInt32 messageSize = Proto3.pandora__pan_message__get_packed_size(ref nativeMessage);
                 IntPtr temp = Marshal.AllocHGlobal((int)messageSize);
-                Proto3.pandora__pan_message__pack(ref m_Message, temp);
+                Proto3.pandora__pan_message__pack(ref nativeMessage, temp);
                 byte[] packedMessage = new byte[messageSize];
                 if (temp != IntPtr.Zero)
                 {
@@ -281,19 +281,19 @@ namespace TalvoTec
             }
             finally
             {
-                Marshal.FreeHGlobal(m_Message.method);
+                Marshal.FreeHGlobal(nativeMessage.method);
                 // Counts are used as flags here: a null Args or Persons leaves its count at zero
                 // after init, so nothing is freed for it.
-                if (m_Message.n_args > 0)
+                if (nativeMessage.n_args > 0)
                 {
                     foreach (IntPtr ptr in nativeArrayPtr)
                     {
                         Marshal.FreeHGlobal(ptr);
                     }
-                    Marshal.FreeHGlobal(m_Message.args);
+                    Marshal.FreeHGlobal(nativeMessage.args);
                 }
 
-                if (m_Message.n_persons > 0)
+                if (nativeMessage.n_persons > 0)
                 {
                     foreach (IntPtr ptr in nativePersonPtr)
                     {
@@ -303,7 +303,7 @@ namespace TalvoTec
                     {
                         Marshal.FreeHGlobal(ptr);
                     }
-                    Marshal.FreeHGlobal(m_Message.persons);
+                    Marshal.FreeHGlobal(nativeMessage.persons);
                 }
             }
         }
